@@ -30,12 +30,21 @@ namespace Tests
 
             public string info
             {
-                get { lock (text) { return text.ToString(); } }
+                get
+                {
+                    lock (text)
+                    {
+                        return text.ToString();
+                    }
+                }
             }
 
             public void OnInfoChange(string info)
             {
-                lock (text) { text.Append(info); }
+                lock (text)
+                {
+                    text.Append(info);
+                }
             }
 
             public void OnProgressChange(int progress)
