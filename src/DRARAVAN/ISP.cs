@@ -258,9 +258,13 @@ namespace DRARAVAN
                     {
                         //success
                         decode(dataR.ToArray());
-                        // A frame that is whole but has no end mark stays in the buffer and is
-                        // never cleared here, so later bytes keep appending to it.
                         dataR.Clear();
+                    }
+                    else
+                    {
+                        // A frame that is whole but has no end mark is dropped, so later bytes
+                        // do not keep appending to it.
+                        dataR.RemoveRange(0, dataR[4] + 2);
                     }
                 }
             }
