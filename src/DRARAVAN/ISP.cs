@@ -31,7 +31,7 @@ namespace DRARAVAN
 
         private TimerTask TimerTaskTips;
         private TimerTask TimerTaskIspTimeOut;
-        private KeepRunningTask runningTask0x7E;
+        private KeepRunningTask runningTask0x7F;
         private KeepRunningTask runningTask0xFE;
 
         private string ispCoreVersion = "v2.0";
@@ -200,9 +200,9 @@ namespace DRARAVAN
                 }
                 status = Status.detecting;
                 events.OnInfoChange("Detecting...\r\n");
-                runningTask0x7E?.Stop();
-                runningTask0x7E = new KeepRunningTask();
-                runningTask0x7E.Run(() =>
+                runningTask0x7F?.Stop();
+                runningTask0x7F = new KeepRunningTask();
+                runningTask0x7F.Run(() =>
                 {
                     try
                     {
@@ -218,7 +218,7 @@ namespace DRARAVAN
                 TimerTaskTips = new TimerTask();
                 TimerTaskTips.Run(() =>
                 {
-                    if (!runningTask0x7E.cancelled)
+                    if (!runningTask0x7F.cancelled)
                     {
                         if (config.hint != null)
                         {
@@ -284,7 +284,7 @@ namespace DRARAVAN
             {
                 if (data[5] == 0x50)
                 {
-                    runningTask0x7E.Stop();
+                    runningTask0x7F.Stop();
                     // Boot frequency is the reported count times the current baud rate, e.g. a
                     // count of 833 at 4800 bps gives 3998400 Hz.
                     bootFreq = ((data[18] * 256 + data[19]) * isp.serialPort.BaudRate);
@@ -569,7 +569,7 @@ namespace DRARAVAN
         public void Dispose()
         {
             status = Status.idle;
-            runningTask0x7E?.Stop();
+            runningTask0x7F?.Stop();
             runningTask0xFE?.Stop();
             TimerTaskTips?.Cancel();
             TimerTaskIspTimeOut?.Cancel();
