@@ -154,7 +154,7 @@ namespace DRARAVAN
                 for (int j = 0; j < config.eeprom.Length / 128; j++)
                 {
                     byte[] data = new byte[128 + 5];
-                    data[0] = (byte)0x02;
+                    data[0] = 0x02;
                     // EEPROM blocks are addressed from eepromStartAddress and appended after code,
                     // so they go out in the same block stream.
                     data[1] = (byte)((j * 128 + config.eepromStartAddress) / 256);
@@ -404,7 +404,7 @@ namespace DRARAVAN
                 // same order as the regulate command, so set_index maps straight back to its pair.
                 for (int i = 7; i < 31; i += 2)
                 {
-                    int freq = (int)((data[i] * 256 + data[i + 1]) * isp.serialPort.BaudRate);
+                    int freq = (data[i] * 256 + data[i + 1]) * isp.serialPort.BaudRate;
                     freqList.Add(freq);
                     freqErrList.Add(Math.Abs(freq - 32000000));
                     stringBuilder.Append($"Freq:{freq}Hz err:{freq - 32000000}Hz {(freq - 32000000) * 100.0 / 32000000}%\r\n");
