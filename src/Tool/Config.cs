@@ -124,21 +124,21 @@ namespace Tool
             Dictionary<string, string> list = new Dictionary<string, string>();
             // Items split on ';', so a key or value holding ';' or '>' will not read back as
             // written.
-            string[] separators = text.Split(';');
-            foreach (string separator in separators)
+            string[] items = text.Split(';');
+            foreach (string item in items)
             {
-                if (separator.Contains("="))
+                if (item.Contains("="))
                 {
-                    int ALeftSeparatePosition = separator.IndexOf('<');
-                    int ARightSeparatePosition = separator.IndexOf('>', ALeftSeparatePosition + 1);
-                    int TALeftSeparatePosition = separator.IndexOf('<', ARightSeparatePosition + 1);
-                    int TARightSeparatePosition = separator.IndexOf('>', TALeftSeparatePosition + 1);
+                    int keyLeftPosition = item.IndexOf('<');
+                    int keyRightPosition = item.IndexOf('>', keyLeftPosition + 1);
+                    int valueLeftPosition = item.IndexOf('<', keyRightPosition + 1);
+                    int valueRightPosition = item.IndexOf('>', valueLeftPosition + 1);
                     // The value is the first <...> after the key, so anything else between them is
                     // ignored.
-                    if (ALeftSeparatePosition != -1 && ARightSeparatePosition != -1 && TALeftSeparatePosition != -1 && TARightSeparatePosition != -1)
+                    if (keyLeftPosition != -1 && keyRightPosition != -1 && valueLeftPosition != -1 && valueRightPosition != -1)
                     {
-                        string key = separator.Substring(ALeftSeparatePosition + 1, ARightSeparatePosition - ALeftSeparatePosition - 1);
-                        string value = separator.Substring(TALeftSeparatePosition + 1, TARightSeparatePosition - TALeftSeparatePosition - 1);
+                        string key = item.Substring(keyLeftPosition + 1, keyRightPosition - keyLeftPosition - 1);
+                        string value = item.Substring(valueLeftPosition + 1, valueRightPosition - valueLeftPosition - 1);
                         // On a duplicate key the first one wins.
                         if (!list.ContainsKey(key))
                         {
