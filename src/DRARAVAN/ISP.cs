@@ -648,26 +648,26 @@ namespace DRARAVAN
                     nLens[i] = (byte)Int16.Parse(lenStr.Substring(nloop, 2), System.Globalization.NumberStyles.HexNumber);
                     i = i + 1;
                 }
-                int tempmax = 0;
-                int tempmaxindex = 0;
+                int maxAddress = 0;
+                int maxAddressIndex = 0;
                 // The image length comes from the record with the highest address plus its length;
                 // addresses are 16-bit only, with no extended-address records.
                 for (int k = 0; k < indexs.Length; k++)
                 {
-                    if (tempmax < indexs[k])
+                    if (maxAddress < indexs[k])
                     {
-                        tempmax = indexs[k];
-                        tempmaxindex = k;
+                        maxAddress = indexs[k];
+                        maxAddressIndex = k;
                     }
                 }
-                byte[] result = new byte[tempmax + nLens[tempmaxindex]];
-                int tempLength = 0;
+                byte[] result = new byte[maxAddress + nLens[maxAddressIndex]];
+                int dataOffset = 0;
                 for (int k = 0; k < nLens.Length; k++)
                 {
                     // Records are laid out at their own addresses, so gaps stay zero and are not
                     // filled with 0xFF.
-                    Array.Copy(buff, tempLength, result, indexs[k], nLens[k]);
-                    tempLength = tempLength + nLens[k];
+                    Array.Copy(buff, dataOffset, result, indexs[k], nLens[k]);
+                    dataOffset = dataOffset + nLens[k];
                 }
                 return To512Alignment(result);
             }
